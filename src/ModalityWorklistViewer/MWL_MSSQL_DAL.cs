@@ -486,7 +486,7 @@ public override MWLList GetMWLList(MWLSearchParemeters searchParams)
         }
     }
     // Fallback to period logic
-    else if (searchParams.Period != SearchPeriod.AllTime)
+    else if (searchParams.Period != SearchPeriod.None)
     {
         if (ConditionLines != string.Empty) ConditionLines += " AND ";
         int days = 0;

@@ -466,7 +466,7 @@ namespace ModalityWorklistViewer
                     where += "date(start_date_time) <= date('" + searchParams.ToDate.ToString("yyyy-MM-dd") + "')";
                 }
             }
-            else if (searchParams.Period != SearchPeriod.Direct) // SEARCH BY PERIOD
+            else if (searchParams.Period != SearchPeriod.None) // SEARCH BY PERIOD
             {
                 if (where != string.Empty)
                 {
