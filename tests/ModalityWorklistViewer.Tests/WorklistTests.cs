@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ModalityWorklistViewer.Tests
+{
+    /// <summary>
+    /// The worklist jobs, run against each back end through MWL_DAL_FACTORY as MainForm calls it;
+    /// each subclass hands in a new, empty database of its kind.
+    /// </summary>
+    public abstract class WorklistTests
+    {
+        protected static readonly DateTime Today = DateTime.Today;
+        protected static readonly DateTime TenDaysAgo = DateTime.Today.AddDays(-10);
+
+        protected MWL_DAL Dal;
+
+        /// <summary>Runs SQL as the worklist server would, outside the viewer.</summary>
+        protected abstract void Execute(string sql);
+
+        protected static MWLEntry NewEntry(string name, string patientId, string accession, string modality,
+            string station, string procedure, DateTime start)
+        {
+            return new MWLEntry(name, patientId, "555-0100", "Main St 1", accession, new DateTime(1970, 5, 1), "M",
+                "Radiology", "Ref^Doc", "Req^Doc", "2.25.1", procedure, modality, station, start, "Perf^Doc", "Step");
+        }
+
+        protected void Add(string name, string patientId, string accession, string modality, string station,
+            string procedure, DateTime start)
+        {
+            string error = null;
+            Assert.True(Dal.InsertNewMWLRows(NewEntry(name, patientId, accession, modality, station, procedure, start), false, ref error), error);
+        }
+
+        protected List<MWLEntry> List(Action<MWLSearchParemeters> set)
+        {
+            MWLSearchParemeters searchParams = new MWLSearchParemeters();
+            set(searchParams);
+            return Dal.GetMWLList(searchParams).MWLEntries;
+        }
+
+        protected string[] Names(Action<MWLSearchParemeters> set)
+        {
+            return List(set).Select(e => e.PatientName).ToArray();
+        }
+
+        private void AddTwoPatients()
+        {
+            Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
+            Add("Roe^Jane", "P200", "BCC2", "MR", "MR01", "MR Brain", TenDaysAgo);
+        }
+
+        [Fact]
+        public void SearchBarFieldsNarrowTheList()
+        {
+            AddTwoPatients();
+            SearchBar bar = new SearchBar();
+            bar.SetModalityCodes(new List<ModalityCodeEntry> { new ModalityCodeEntry("MR***Magnetic Resonance") });
+            bar.SetProcedureDescriptions(Dal.GetProcedureDescriptions());
+
+            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Dal.GetMWLList(bar.GetSearchParameters()).MWLEntries.Select(e => e.PatientName));
+
+            ComboBox procedure = (ComboBox)bar.Controls.Find("requestedProcedureDescription", true)[0];
+            procedure.SelectedItem = "MR Brain";
+            ((ComboBox)bar.Controls.Find("modality", true)[0]).SelectedIndex = 1;
+            bar.Controls.Find("patientName", true)[0].Text = "Ro";
+            Assert.Equal(new[] { "Roe^Jane" }, Dal.GetMWLList(bar.GetSearchParameters()).MWLEntries.Select(e => e.PatientName));
+
+            bar.Controls.Find("patientName", true)[0].Text = "Do";
+            Assert.Empty(Dal.GetMWLList(bar.GetSearchParameters()).MWLEntries);
+        }
+
+        [Fact]
+        public void ProcedureDescriptionsStartWithABlankChoice()
+        {
+            List<string> descriptions = Dal.GetProcedureDescriptions();
+            Assert.Equal("", descriptions[0]);
+            Assert.Contains("MR Brain", descriptions);
+        }
+
+        [Fact]
+        public void TextFiltersMatchByPrefix()
+        {
+            AddTwoPatients();
+            Assert.Equal(new[] { "Roe^Jane" }, Names(p => p.PatientName = "Ro"));
+            Assert.Equal(new[] { "Doe^John" }, Names(p => p.InternalId = "P1"));
+            Assert.Equal(new[] { "Roe^Jane" }, Names(p => p.AccessionNumber = "BC"));
+            Assert.Equal(new[] { "Doe^John" }, Names(p => p.ScheduledStationAETitle = "CT"));
+            Assert.Equal(new[] { "Roe^Jane" }, Names(p => p.RequestedProcedureDescription = "MR"));
+            Assert.Empty(Names(p => p.PatientName = "oe"));
+            Assert.Empty(Names(p => { p.PatientName = "Ro"; p.InternalId = "P1"; }));
+        }
+
+        [Fact]
+        public void ModalityMatchesExactly()
+        {
+            AddTwoPatients();
+            Assert.Equal(new[] { "Doe^John" }, Names(p => p.Modality = "CT"));
+            Assert.Empty(Names(p => p.Modality = "C"));
+        }
+
+        [Fact]
+        public void StatusFiltersOnThePerformedStep()
+        {
+            AddTwoPatients();
+            string roeStep = List(p => p.PatientName = "Roe").Single().ShedStepId;
+            Execute("INSERT INTO PERFORMED_PROC_STEP (sched_step_id, pps_status) VALUES (" + roeStep + ", 'COMPLETED')");
+
+            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Names(p => p.status = "Everything"));
+            Assert.Equal(new[] { "Doe^John" }, Names(p => p.status = "Awaiting"));
+            Assert.Equal(new[] { "Roe^Jane" }, Names(p => p.status = "COMPLETED"));
+            Assert.Empty(Names(p => p.status = "IN PROGRESS"));
+        }
+
+        [Fact]
+        public void PeriodCountsBackFromToday()
+        {
+            AddTwoPatients();
+            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Names(p => p.Period = SearchPeriod.None));
+            Assert.Equal(new[] { "Doe^John" }, Names(p => p.Period = SearchPeriod.Today));
+            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Names(p => p.Period = SearchPeriod.ThisYear));
+        }
+
+        [Fact]
+        public void FromAndToDatesBoundTheStartAndOverridePeriod()
+        {
+            AddTwoPatients();
+            Assert.Equal(new[] { "Doe^John" }, Names(p => { p.IsFromDate = true; p.FromDate = Today.AddDays(-9); }));
+            Assert.Equal(new[] { "Roe^Jane" }, Names(p => { p.IsToDate = true; p.ToDate = TenDaysAgo; p.Period = SearchPeriod.Today; }));
+            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Names(p =>
+            {
+                p.IsFromDate = true; p.FromDate = TenDaysAgo; p.IsToDate = true; p.ToDate = Today;
+            }));
+        }
+    }
+
+    public class SqliteWorklistTests : WorklistTests
+    {
+        private readonly string connectionString = WorklistDatabase.NewSqlite();
+
+        public SqliteWorklistTests()
+        {
+            Dal = MWL_DAL_FACTORY.createDataLayer(connectionString, "SQLite");
+        }
+
+        protected override void Execute(string sql)
+        {
+            WorklistDatabase.ExecuteSqlite(connectionString, sql);
+        }
+    }
+}
