@@ -64,6 +64,8 @@ namespace ModalityWorklistViewer
             DateTime tmpDt = new DateTime();
             DateTime.TryParse(StartDate, out tmpDt);
             StartDateDT = tmpDt;
+            DateTime.TryParse(PatientBirthDate, out tmpDt);
+            PatientBirthDateDT = tmpDt;
             PerformingPhysician = dr["perf_phys_name"].ToString();
             StepDescription = dr["sched_proc_step_desc"].ToString();
             StepId = dr["sched_proc_step_id"].ToString();

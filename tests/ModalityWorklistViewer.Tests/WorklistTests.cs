@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -19,6 +20,9 @@ namespace ModalityWorklistViewer.Tests
 
         /// <summary>Runs SQL as the worklist server would, outside the viewer.</summary>
         protected abstract void Execute(string sql);
+
+        /// <summary>The number of rows in a table.</summary>
+        protected abstract long Count(string table);
 
         protected static MWLEntry NewEntry(string name, string patientId, string accession, string modality,
             string station, string procedure, DateTime start)
@@ -50,6 +54,71 @@ namespace ModalityWorklistViewer.Tests
         {
             Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
             Add("Roe^Jane", "P200", "BCC2", "MR", "MR01", "MR Brain", TenDaysAgo);
+        }
+
+        [Fact]
+        public void NewPatientWithABlankIdGetsItsRowId()
+        {
+            Add("Doe^John", "", "ACC1", "CT", "CT01", "CT Head", Today);
+
+            MWLEntry entry = Assert.Single(List(p => { }));
+            Assert.Equal(entry.PatId, entry.PatientId);
+            Assert.Equal("2.25.1", entry.StudyInstanceUid);
+            Assert.Equal(entry.ReqProcId, entry.RequiredProcedureId);
+            Assert.Equal(entry.ShedStepId, entry.StepId);
+        }
+
+        [Fact]
+        public void AnotherProcedureGoesToThePatientAlreadyThere()
+        {
+            Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
+            MWLEntry second = NewEntry("Doe^John", "P100", "ACC2", "MR", "MR01", "MR Brain", Today);
+            second.PatId = List(p => p.InternalId = "P100").Single().PatId;
+
+            string error = null;
+            Assert.True(Dal.InsertNewMWLRows(second, true, ref error), error);
+
+            Assert.Equal(new[] { second.PatId, second.PatId }, List(p => { }).Select(e => e.PatId));
+            Assert.Equal(1, Count("N_PATIENT"));
+        }
+
+        [Fact]
+        public void AnUpdateRewritesTheEntryAndKeepsTheBirthDate()
+        {
+            Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
+            MWLEntry entry = List(p => { }).Single();
+            entry.SetValues("Doe^Jim", entry.PatientId, entry.PhoneNo, entry.Address, entry.AccessionNumber,
+                entry.PatientBirthDateDT, entry.PatientSex, entry.RequestingService, entry.ReferringPhysician,
+                entry.RequestingPhysician, entry.StudyInstanceUid, "CT Chest", entry.Modality, entry.ScheduledStationAETitle,
+                TenDaysAgo, entry.PerformingPhysician, entry.StepDescription);
+
+            string error = null;
+            Assert.True(Dal.UpdateNewMWLRows(entry, ref error), error);
+
+            MWLEntry read = List(p => { }).Single();
+            Assert.Equal("Doe^Jim", read.PatientName);
+            Assert.Equal("CT Chest", read.ReqProcDesc);
+            Assert.Equal(TenDaysAgo, read.StartDateDT);
+            Assert.Equal(new DateTime(1970, 5, 1), read.PatientBirthDateDT);
+        }
+
+        [Fact]
+        public void ThePatientGoesWithItsLastEntry()
+        {
+            Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
+            MWLEntry second = NewEntry("Doe^John", "P100", "ACC2", "MR", "MR01", "MR Brain", Today);
+            second.PatId = List(p => { }).Single().PatId;
+            string error = null;
+            Assert.True(Dal.InsertNewMWLRows(second, true, ref error), error);
+
+            Assert.True(Dal.DeleteMWLEntry(List(p => p.Modality = "CT").Single(), ref error), error);
+            Assert.Equal("MR Brain", List(p => { }).Single().ReqProcDesc);
+            Assert.Equal(1, Count("N_PATIENT"));
+
+            Assert.True(Dal.DeleteMWLEntry(List(p => { }).Single(), ref error), error);
+            Assert.Empty(List(p => { }));
+            Assert.Equal(0, Count("N_PATIENT"));
+            Assert.Equal(0, Count("SERVICE_REQUEST"));
         }
 
         [Fact]
@@ -148,6 +217,15 @@ namespace ModalityWorklistViewer.Tests
         protected override void Execute(string sql)
         {
             WorklistDatabase.ExecuteSqlite(connectionString, sql);
+        }
+
+        protected override long Count(string table)
+        {
+            using (SQLiteConnection connection = new SQLiteConnection(connectionString))
+            {
+                connection.Open();
+                return Convert.ToInt64(new SQLiteCommand("SELECT COUNT(*) FROM " + table, connection).ExecuteScalar());
+            }
         }
     }
 }
