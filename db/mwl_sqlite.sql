@@ -24,8 +24,8 @@ CREATE TABLE REQUESTED_PROCEDURE (
     req_proc_id TEXT,
     study_instance_uid TEXT,
     req_proc_desc TEXT,
-    service_request_id INTEGER REFERENCES SERVICE_REQUEST(id),
-    patient_internal_id INTEGER REFERENCES N_PATIENT(id)
+    service_request_id INTEGER,
+    patient_internal_id INTEGER
 );
 
 CREATE TABLE SCHED_PROC_STEP (
@@ -37,12 +37,12 @@ CREATE TABLE SCHED_PROC_STEP (
     end_date_time TEXT,
     perf_phys_name TEXT,
     sched_proc_step_desc TEXT,
-    req_proc_id INTEGER REFERENCES REQUESTED_PROCEDURE(id)
+    req_proc_id INTEGER
 );
 
 CREATE TABLE PERFORMED_PROC_STEP (
     id INTEGER PRIMARY KEY,
-    sched_step_id INTEGER REFERENCES SCHED_PROC_STEP(id),
+    sched_step_id INTEGER,
     pps_start_datetime TEXT,
     pps_end_datetime TEXT,
     performed_station_ae_title TEXT,

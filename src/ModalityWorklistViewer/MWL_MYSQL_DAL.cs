@@ -222,7 +222,7 @@ namespace ModalityWorklistViewer
 
                 //stage 1 - patient
                 DataTable dtNotDeleteRelated = GetTable("REQUESTED_PROCEDURE", "select * from REQUESTED_PROCEDURE where patient_internal_id=" + updateEntry.PatId);
-                if (dtNotDeleteRelated.Rows.Count == 0)
+                if (dtNotDeleteRelated.Rows.Count == 1)
                 {
                     sb.AppendLine("DELETE FROM N_PATIENT ");
                     sb.AppendLine("WHERE id=" + updateEntry.PatId + " ");

@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace ModalityWorklistViewer.Tests
@@ -24,6 +25,15 @@ namespace ModalityWorklistViewer.Tests
             Assert.Equal("CT Head", entry.ReqProcDesc);
             Assert.Equal("CT", entry.Modality);
             Assert.Equal("", entry.pps_status);
+        }
+
+        [Fact]
+        public void SqlClientProviderReportsThatNoSqlServerAnswers()
+        {
+            // No SQL Server runs here: the SQL Server data layer's connection fails, and Program
+            // shows the message.
+            Assert.Throws<ApplicationException>(() => MWL_DAL_FACTORY.createDataLayer(
+                "Server=localhost;Database=mwl;User Id=mwl;Password=mwl;Connect Timeout=1", "System.Data.SqlClient"));
         }
 
         [Fact]

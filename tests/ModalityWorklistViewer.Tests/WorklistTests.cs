@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Data.SQLite;
 using System.Linq;
 using System.Windows.Forms;
+using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace ModalityWorklistViewer.Tests
@@ -18,11 +20,30 @@ namespace ModalityWorklistViewer.Tests
 
         protected MWL_DAL Dal;
 
+        /// <summary>A new, open connection to the test's database, outside the data layer.</summary>
+        protected abstract DbConnection Connect();
+
         /// <summary>Runs SQL as the worklist server would, outside the viewer.</summary>
-        protected abstract void Execute(string sql);
+        protected void Execute(string sql)
+        {
+            using (DbConnection connection = Connect())
+            {
+                DbCommand command = connection.CreateCommand();
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
+            }
+        }
 
         /// <summary>The number of rows in a table.</summary>
-        protected abstract long Count(string table);
+        protected long Count(string table)
+        {
+            using (DbConnection connection = Connect())
+            {
+                DbCommand command = connection.CreateCommand();
+                command.CommandText = "SELECT COUNT(*) FROM " + table;
+                return Convert.ToInt64(command.ExecuteScalar());
+            }
+        }
 
         protected static MWLEntry NewEntry(string name, string patientId, string accession, string modality,
             string station, string procedure, DateTime start)
@@ -214,18 +235,39 @@ namespace ModalityWorklistViewer.Tests
             Dal = MWL_DAL_FACTORY.createDataLayer(connectionString, "SQLite");
         }
 
-        protected override void Execute(string sql)
+        protected override DbConnection Connect()
         {
-            WorklistDatabase.ExecuteSqlite(connectionString, sql);
+            return new SQLiteConnection(connectionString).OpenAndReturn();
         }
+    }
 
-        protected override long Count(string table)
+    /// <summary>
+    /// Runs against the MariaDB server and user that .ci/run starts and makes (see the README);
+    /// MWL_MYSQL_TEST may name another server and user. The database mwl_test is made anew for
+    /// each test.
+    /// </summary>
+    public class MySqlWorklistTests : WorklistTests
+    {
+        private static readonly string Server =
+            Environment.GetEnvironmentVariable("MWL_MYSQL_TEST") ?? "Server=localhost;Uid=mwl;Pwd=mwl_test";
+        private readonly string connectionString = Server + ";Database=mwl_test";
+
+        public MySqlWorklistTests()
         {
-            using (SQLiteConnection connection = new SQLiteConnection(connectionString))
+            using (MySqlConnection connection = new MySqlConnection(Server))
             {
                 connection.Open();
-                return Convert.ToInt64(new SQLiteCommand("SELECT COUNT(*) FROM " + table, connection).ExecuteScalar());
+                new MySqlCommand("DROP DATABASE IF EXISTS mwl_test; CREATE DATABASE mwl_test; USE mwl_test", connection).ExecuteNonQuery();
+                new MySqlScript(connection, WorklistDatabase.Schema("mwl_mysql.sql")).Execute();
             }
+            Dal = MWL_DAL_FACTORY.createDataLayer(connectionString, "mysql");
+        }
+
+        protected override DbConnection Connect()
+        {
+            MySqlConnection connection = new MySqlConnection(connectionString);
+            connection.Open();
+            return connection;
         }
     }
 }

@@ -1,0 +1,82 @@
+-- The modality worklist database for SQL Server (T-SQL, run with sqlcmd): the four tables that the
+-- viewer writes, with identity keys, the list of requested procedure descriptions, the performed
+-- steps that the worklist server fills, and the view that the viewer reads.
+CREATE TABLE [N_PATIENT] (
+    [id] INT IDENTITY(1,1) PRIMARY KEY,
+    [patient_name] NVARCHAR(64),
+    [patient_id] NVARCHAR(64),
+    [phone_number] NVARCHAR(32),
+    [address] NVARCHAR(255),
+    [birth_date] DATETIME,
+    [sex] NVARCHAR(16)
+);
+
+CREATE TABLE [SERVICE_REQUEST] (
+    [id] INT IDENTITY(1,1) PRIMARY KEY,
+    [accession_number] NVARCHAR(16),
+    [referring_physicians_names] NVARCHAR(255),
+    [requesting_physician] NVARCHAR(64),
+    [requesting_service] NVARCHAR(64)
+);
+
+CREATE TABLE [REQUESTED_PROCEDURE] (
+    [id] INT IDENTITY(1,1) PRIMARY KEY,
+    [req_proc_id] NVARCHAR(50),
+    [study_instance_uid] NVARCHAR(64),
+    [req_proc_desc] NVARCHAR(64),
+    [service_request_id] INT,
+    [patient_internal_id] INT
+);
+
+CREATE TABLE [SCHED_PROC_STEP] (
+    [id] INT IDENTITY(1,1) PRIMARY KEY,
+    [sched_proc_step_id] NVARCHAR(16),
+    [modality] NVARCHAR(16),
+    [scheduled_station_ae_title] NVARCHAR(16),
+    [start_date_time] DATETIME,
+    [end_date_time] DATETIME,
+    [perf_phys_name] NVARCHAR(64),
+    [sched_proc_step_desc] NVARCHAR(64),
+    [req_proc_id] INT
+);
+
+CREATE TABLE [PERFORMED_PROC_STEP] (
+    [id] INT IDENTITY(1,1) PRIMARY KEY,
+    [sched_step_id] INT,
+    [pps_start_datetime] DATETIME,
+    [pps_end_datetime] DATETIME,
+    [performed_station_ae_title] NVARCHAR(16),
+    [pps_status] NVARCHAR(16),
+    [pps_desc] NVARCHAR(64)
+);
+
+CREATE TABLE [REQUESTED_PROCEDURE_CODES] (
+    [ReqProcCode] NVARCHAR(16) PRIMARY KEY,
+    [RequestedProcedureDescription] NVARCHAR(64)
+);
+
+INSERT INTO [REQUESTED_PROCEDURE_CODES] ([ReqProcCode], [RequestedProcedureDescription]) VALUES
+    ('CTHEAD', 'CT Head'),
+    ('CTCHEST', 'CT Chest'),
+    ('MRBRAIN', 'MR Brain'),
+    ('MRKNEE', 'MR Knee'),
+    ('USABD', 'US Abdomen'),
+    ('CRCHEST', 'CR Chest'),
+    ('MGSCREEN', 'MG Screening Mammography');
+GO
+
+CREATE VIEW [WORKLIST_VIEW] AS
+SELECT p.id AS patId, p.patient_id, p.patient_name, p.birth_date, p.sex, p.phone_number, p.address,
+       rp.id AS reqProcId, rp.study_instance_uid, rp.req_proc_desc, rp.req_proc_id AS RPID,
+       sr.id AS servReqId, sr.accession_number, sr.referring_physicians_names, sr.requesting_physician,
+       sr.requesting_service,
+       sps.id AS shedStepId, sps.modality, sps.scheduled_station_ae_title, sps.start_date_time,
+       sps.perf_phys_name, sps.sched_proc_step_desc, sps.sched_proc_step_id,
+       pps.pps_start_datetime, pps.pps_end_datetime, pps.performed_station_ae_title, pps.pps_status,
+       pps.pps_desc
+FROM [SCHED_PROC_STEP] sps
+JOIN [REQUESTED_PROCEDURE] rp ON sps.req_proc_id = rp.id
+JOIN [SERVICE_REQUEST] sr ON rp.service_request_id = sr.id
+JOIN [N_PATIENT] p ON rp.patient_internal_id = p.id
+LEFT JOIN [PERFORMED_PROC_STEP] pps ON pps.sched_step_id = sps.id;
+GO
