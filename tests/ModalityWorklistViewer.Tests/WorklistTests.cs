@@ -68,7 +68,14 @@ namespace ModalityWorklistViewer.Tests
 
         protected string[] Names(Action<MWLSearchParemeters> set)
         {
-            return List(set).Select(e => e.PatientName).ToArray();
+            MWLSearchParemeters searchParams = new MWLSearchParemeters();
+            set(searchParams);
+            return Names(searchParams);
+        }
+
+        protected string[] Names(MWLSearchParemeters searchParams)
+        {
+            return Dal.GetMWLList(searchParams).MWLEntries.Select(e => e.PatientName).ToArray();
         }
 
         private void AddTwoPatients()
@@ -150,16 +157,16 @@ namespace ModalityWorklistViewer.Tests
             bar.SetModalityCodes(new List<ModalityCodeEntry> { new ModalityCodeEntry("MR***Magnetic Resonance") });
             bar.SetProcedureDescriptions(Dal.GetProcedureDescriptions());
 
-            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Dal.GetMWLList(bar.GetSearchParameters()).MWLEntries.Select(e => e.PatientName));
+            Assert.Equal(new[] { "Doe^John", "Roe^Jane" }, Names(bar.GetSearchParameters()));
 
             ComboBox procedure = (ComboBox)bar.Controls.Find("requestedProcedureDescription", true)[0];
             procedure.SelectedItem = "MR Brain";
             ((ComboBox)bar.Controls.Find("modality", true)[0]).SelectedIndex = 1;
             bar.Controls.Find("patientName", true)[0].Text = "Ro";
-            Assert.Equal(new[] { "Roe^Jane" }, Dal.GetMWLList(bar.GetSearchParameters()).MWLEntries.Select(e => e.PatientName));
+            Assert.Equal(new[] { "Roe^Jane" }, Names(bar.GetSearchParameters()));
 
             bar.Controls.Find("patientName", true)[0].Text = "Do";
-            Assert.Empty(Dal.GetMWLList(bar.GetSearchParameters()).MWLEntries);
+            Assert.Empty(Names(bar.GetSearchParameters()));
         }
 
         [Fact]
