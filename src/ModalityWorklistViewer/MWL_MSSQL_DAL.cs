@@ -22,19 +22,19 @@ namespace ModalityWorklistViewer
         {
             // Stays false unless the connection string names a database and opening it succeeds.
             ConnectionValid = false;
-            //test connection
-            HL7MAPPING.SQLDataLayer.OpenSQLConnection(ConnectionSt);
-            HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
             try
             {
+                //test connection
+                HL7MAPPING.SQLDataLayer.OpenSQLConnection(ConnectionSt).Close();
                 SqlConnectionStringBuilder s = new SqlConnectionStringBuilder(ConnectionSt);
                 // A connection string with no initial catalog is treated as unusable, leaving
                 // _ConnStr unset.
                 if (s.InitialCatalog != "")
                 {
-                    HL7MAPPING.SQLDataLayer.OpenSQLConnection(ConnectionSt);
+                    HL7MAPPING.SQLDataLayer.OpenSQLConnection(ConnectionSt).Close();
                     ConnectionValid = true;
                     _ConnStr = ConnectionSt;
+                    HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
                 }
             }
             catch (Exception)

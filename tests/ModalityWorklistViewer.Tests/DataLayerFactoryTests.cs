@@ -1,4 +1,3 @@
-using System;
 using Xunit;
 
 namespace ModalityWorklistViewer.Tests
@@ -30,10 +29,12 @@ namespace ModalityWorklistViewer.Tests
         [Fact]
         public void SqlClientProviderReportsThatNoSqlServerAnswers()
         {
-            // No SQL Server runs here: the SQL Server data layer's connection fails, and Program
-            // shows the message.
-            Assert.Throws<ApplicationException>(() => MWL_DAL_FACTORY.createDataLayer(
-                "Server=localhost;Database=mwl;User Id=mwl;Password=mwl;Connect Timeout=1", "System.Data.SqlClient"));
+            // No SQL Server runs here: the SQL Server data layer's connection fails.
+            MWL_DAL dal = MWL_DAL_FACTORY.createDataLayer(
+                "Server=localhost;Database=mwl;User Id=mwl;Password=mwl;Connect Timeout=1", "System.Data.SqlClient");
+
+            Assert.IsType<MWL_MSSQL_DAL>(dal);
+            Assert.False(dal.ConnectionValid);
         }
 
         [Fact]
