@@ -34,6 +34,22 @@ namespace ModalityWorklistViewer
             cmd.ExecuteNonQuery();
         }
 
+        /// <summary>
+        /// Undoes the stages that a failed write has run; an error here is added to ErrMess.
+        /// </summary>
+        private void RollBack(MySqlCommand cmd, ref string ErrMess)
+        {
+            try
+            {
+                if (cmd.Transaction != null)
+                    cmd.Transaction.Rollback();
+            }
+            catch (Exception ex)
+            {
+                ErrMess += "\r\n" + ex.Message;
+            }
+        }
+
         #region write methods
 		
         public override bool InsertNewMWLRows(MWLEntry newEntry, bool IsDuplicate, ref string ErrMess)
@@ -45,6 +61,7 @@ namespace ModalityWorklistViewer
             string patID = "";
             try
             {
+                sc.Transaction = _connection.BeginTransaction();
                 StringBuilder sb = new StringBuilder();
                 if (!IsDuplicate)
                 {
@@ -112,6 +129,7 @@ namespace ModalityWorklistViewer
                 string shedStepId = sc.LastInsertedId.ToString();
                 sb.AppendLine("UPDATE SCHED_PROC_STEP SET sched_proc_step_id = " + shedStepId + " WHERE id=" + shedStepId + ";");
                 execute_non_query(sb.ToString(), ref sc);
+                sc.Transaction.Commit();
 
 
             }
@@ -119,6 +137,7 @@ namespace ModalityWorklistViewer
             {
                 ErrMess += ex.Message;
                 res = false;
+                RollBack(sc, ref ErrMess);
             }
             return res;
         }
@@ -130,6 +149,7 @@ namespace ModalityWorklistViewer
             sc.Connection = _connection;
             try
             {
+                sc.Transaction = _connection.BeginTransaction();
                 StringBuilder sb = new StringBuilder();
                 //stage 1 - patient
                 sb.AppendLine("UPDATE N_PATIENT SET ");
@@ -187,11 +207,13 @@ namespace ModalityWorklistViewer
                 sc.Parameters.AddWithValue("@sched_proc_step_desc", updateEntry.StepDescription.Replace("'", "`"));
                 sc.Parameters.AddWithValue("@sched_proc_step_id", updateEntry.StepId ?? string.Empty);
                 execute_non_query(sb.ToString(), ref sc);
+                sc.Transaction.Commit();
             }
             catch (Exception ex)
             {
                 ErrMess = ex.ToString();
                 res = false;
+                RollBack(sc, ref ErrMess);
             }
             return res;
         }

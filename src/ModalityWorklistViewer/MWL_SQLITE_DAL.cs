@@ -86,7 +86,8 @@ namespace ModalityWorklistViewer
         }
 
         /// <summary>
-        /// Adds one worklist entry across four tables. When IsDuplicate is true, the patient row
+        /// Adds one worklist entry across four tables in one transaction, which is rolled back
+        /// when any step fails. When IsDuplicate is true, the patient row
         /// already exists and newEntry.PatId must hold its row id. Each LastInsertRowId read must
         /// directly follow the insert it belongs to, because the next insert overwrites it.
         /// </summary>
@@ -96,8 +97,10 @@ namespace ModalityWorklistViewer
             ErrMess = string.Empty;
 
             string patId = "";
+            SQLiteTransaction transaction = null;
             try
             {
+                transaction = db.BeginTransaction();
                 StringBuilder sql = new StringBuilder();
                 string reqProcID = null;
                 string shedStepID = null;
@@ -186,6 +189,13 @@ namespace ModalityWorklistViewer
             {
                 ErrMess = e.Message;
                 Res = false;
+            }
+            if (transaction != null)
+            {
+                if (Res)
+                    transaction.Commit();
+                else
+                    transaction.Rollback();
             }
             return Res;
         }

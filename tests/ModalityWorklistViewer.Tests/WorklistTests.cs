@@ -246,6 +246,19 @@ namespace ModalityWorklistViewer.Tests
         {
             return new SQLiteConnection(connectionString).OpenAndReturn();
         }
+
+        [Fact]
+        public void AFailedInsertLeavesNoPartOfTheEntry()
+        {
+            // A rule of the database refuses the service request, the second of the four rows.
+            Execute("CREATE TRIGGER refuse BEFORE INSERT ON SERVICE_REQUEST BEGIN SELECT RAISE(ABORT, 'refused'); END");
+
+            string error = null;
+            Assert.False(Dal.InsertNewMWLRows(NewEntry("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today), false, ref error));
+            Assert.Equal(0, Count("N_PATIENT"));
+            Assert.Equal(0, Count("REQUESTED_PROCEDURE"));
+            Assert.Equal(0, Count("SCHED_PROC_STEP"));
+        }
     }
 
     /// <summary>
@@ -275,6 +288,25 @@ namespace ModalityWorklistViewer.Tests
             MySqlConnection connection = new MySqlConnection(connectionString);
             connection.Open();
             return connection;
+        }
+
+        [Fact]
+        public void AFailedWriteLeavesNoPartOfIt()
+        {
+            // The station AE title column holds 16 characters, and the step is written last.
+            const string LongStation = "CT_SCANNER_ROOM_1";
+            string error = null;
+            Assert.False(Dal.InsertNewMWLRows(NewEntry("Doe^John", "P100", "ACC1", "CT", LongStation, "CT Head", Today), false, ref error));
+            Assert.Equal(0, Count("N_PATIENT"));
+            Assert.Equal(0, Count("SERVICE_REQUEST"));
+            Assert.Equal(0, Count("REQUESTED_PROCEDURE"));
+
+            Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
+            MWLEntry entry = List(p => { }).Single();
+            entry.PatientName = "Doe^Jim";
+            entry.ScheduledStationAETitle = LongStation;
+            Assert.False(Dal.UpdateNewMWLRows(entry, ref error));
+            Assert.Equal("Doe^John", List(p => { }).Single().PatientName);
         }
     }
 }
