@@ -81,10 +81,10 @@ namespace ModalityWorklistViewer
                     // Dates are written as convert(...,103) literals rather than parameters; the
                     // dmy setting keeps other day-first text read the same way.
                     sb.AppendLine("(@patient_name,@patient_id,@phone_number,@address," + BuildDateToSQL(newEntry.PatientBirthDateDT) + ",@sex) ");
-                    cmd.Parameters.AddWithValue("@patient_name", newEntry.PatientName.Replace("'", "`"));
-                    cmd.Parameters.AddWithValue("@patient_id", newEntry.PatientId.Replace("'", "`"));
-                    cmd.Parameters.AddWithValue("@phone_number", newEntry.PhoneNo.Replace("'", "`"));
-                    cmd.Parameters.AddWithValue("@address", newEntry.Address.Replace("'", "`"));
+                    cmd.Parameters.AddWithValue("@patient_name", newEntry.PatientName);
+                    cmd.Parameters.AddWithValue("@patient_id", newEntry.PatientId);
+                    cmd.Parameters.AddWithValue("@phone_number", newEntry.PhoneNo);
+                    cmd.Parameters.AddWithValue("@address", newEntry.Address);
                     cmd.Parameters.AddWithValue("@sex", TextValue(newEntry.PatientSex));
                     sb.AppendLine("declare @pid int ");
                     // SCOPE_IDENTITY is read right after each insert, so each declare/select pair
@@ -101,9 +101,9 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("([accession_number],[referring_physicians_names],[requesting_physician],[requesting_service]) VALUES ");
                 sb.AppendLine("(@accession_number,@referring_physicians_names,@requesting_physician,@requesting_service) ");
                 cmd.Parameters.AddWithValue("@accession_number", TextValue(newEntry.AccessionNumber));
-                cmd.Parameters.AddWithValue("@referring_physicians_names", newEntry.ReferringPhysician.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@requesting_physician", newEntry.RequestingPhysician.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@requesting_service", newEntry.RequestingService.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@referring_physicians_names", newEntry.ReferringPhysician);
+                cmd.Parameters.AddWithValue("@requesting_physician", newEntry.RequestingPhysician);
+                cmd.Parameters.AddWithValue("@requesting_service", newEntry.RequestingService);
                 sb.AppendLine("declare @srid int");
                 sb.AppendLine("select @srid = SCOPE_IDENTITY() ");
                 sb.AppendLine("INSERT INTO [REQUESTED_PROCEDURE] ");
@@ -112,7 +112,7 @@ namespace ModalityWorklistViewer
                 // inserted patient, so PatId must hold a valid N_PATIENT id.
                 sb.AppendLine("(@study_instance_uid,@req_proc_desc,@srid, " + (IsDuplicate ? "@patient_internal_id" : "@pid") + ") ");
                 cmd.Parameters.AddWithValue("@study_instance_uid", TextValue(newEntry.StudyInstanceUid));
-                cmd.Parameters.AddWithValue("@req_proc_desc", newEntry.ReqProcDesc.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@req_proc_desc", newEntry.ReqProcDesc);
                 if (IsDuplicate)
                     cmd.Parameters.AddWithValue("@patient_internal_id", newEntry.PatId);
                 sb.AppendLine("declare @rpid int ");
@@ -126,8 +126,8 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("@perf_phys_name,@sched_proc_step_desc,@rpid) ");
                 cmd.Parameters.AddWithValue("@modality", TextValue(newEntry.Modality));
                 cmd.Parameters.AddWithValue("@scheduled_station_ae_title", TextValue(newEntry.ScheduledStationAETitle));
-                cmd.Parameters.AddWithValue("@perf_phys_name", newEntry.PerformingPhysician.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@sched_proc_step_desc", newEntry.StepDescription.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@perf_phys_name", newEntry.PerformingPhysician);
+                cmd.Parameters.AddWithValue("@sched_proc_step_desc", newEntry.StepDescription);
                 sb.AppendLine("declare @stid int ");
                 sb.AppendLine("select @stid = SCOPE_IDENTITY() ");
                 // Same rule for the step: its ID text equals its identity.
@@ -195,10 +195,10 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("[birth_date]=" + BuildDateToSQL(updateEntry.PatientBirthDateDT) + ", ");
                 sb.AppendLine("[sex]=@sex ");
                 sb.AppendLine("WHERE id=@patId ");
-                cmd.Parameters.AddWithValue("@patient_id", updateEntry.PatientId.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@patient_name", updateEntry.PatientName.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@phone_number", updateEntry.PhoneNo.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@address", updateEntry.Address.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@patient_id", updateEntry.PatientId);
+                cmd.Parameters.AddWithValue("@patient_name", updateEntry.PatientName);
+                cmd.Parameters.AddWithValue("@phone_number", updateEntry.PhoneNo);
+                cmd.Parameters.AddWithValue("@address", updateEntry.Address);
                 cmd.Parameters.AddWithValue("@sex", TextValue(updateEntry.PatientSex));
                 cmd.Parameters.AddWithValue("@patId", updateEntry.PatId);
 
@@ -209,9 +209,9 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("[requesting_service]=@requesting_service ");
                 sb.AppendLine("WHERE id=@servReqId ");
                 cmd.Parameters.AddWithValue("@accession_number", TextValue(updateEntry.AccessionNumber));
-                cmd.Parameters.AddWithValue("@referring_physicians_names", updateEntry.ReferringPhysician.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@requesting_physician", updateEntry.RequestingPhysician.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@requesting_service", updateEntry.RequestingService.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@referring_physicians_names", updateEntry.ReferringPhysician);
+                cmd.Parameters.AddWithValue("@requesting_physician", updateEntry.RequestingPhysician);
+                cmd.Parameters.AddWithValue("@requesting_service", updateEntry.RequestingService);
                 cmd.Parameters.AddWithValue("@servReqId", updateEntry.ServReqId);
 
                 sb.AppendLine("UPDATE [REQUESTED_PROCEDURE] SET ");
@@ -221,7 +221,7 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("WHERE id=@reqProcId ");
                 cmd.Parameters.AddWithValue("@study_instance_uid", TextValue(updateEntry.StudyInstanceUid));
                 cmd.Parameters.AddWithValue("@req_proc_id", TextValue(updateEntry.RequiredProcedureId));
-                cmd.Parameters.AddWithValue("@req_proc_desc", updateEntry.ReqProcDesc.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@req_proc_desc", updateEntry.ReqProcDesc);
                 cmd.Parameters.AddWithValue("@reqProcId", updateEntry.ReqProcId);
 
                 sb.AppendLine("UPDATE [SCHED_PROC_STEP] SET ");
@@ -234,8 +234,8 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("WHERE id=@shedStepId ");
                 cmd.Parameters.AddWithValue("@modality", TextValue(updateEntry.Modality));
                 cmd.Parameters.AddWithValue("@scheduled_station_ae_title", TextValue(updateEntry.ScheduledStationAETitle));
-                cmd.Parameters.AddWithValue("@perf_phys_name", updateEntry.PerformingPhysician.Replace("'", "`"));
-                cmd.Parameters.AddWithValue("@sched_proc_step_desc", updateEntry.StepDescription.Replace("'", "`"));
+                cmd.Parameters.AddWithValue("@perf_phys_name", updateEntry.PerformingPhysician);
+                cmd.Parameters.AddWithValue("@sched_proc_step_desc", updateEntry.StepDescription);
                 cmd.Parameters.AddWithValue("@sched_proc_step_id", TextValue(updateEntry.StepId));
                 cmd.Parameters.AddWithValue("@shedStepId", updateEntry.ShedStepId);
 

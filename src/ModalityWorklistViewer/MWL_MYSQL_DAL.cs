@@ -69,10 +69,10 @@ namespace ModalityWorklistViewer
                     sb.AppendLine("INSERT INTO N_PATIENT");
                     sb.AppendLine("(patient_name,patient_id,phone_number,address,birth_date,sex) VALUES ");
                     sb.AppendLine("(@patient_name,@patient_id,@phone_number,@address,@birth_date,@sex); ");
-                    sc.Parameters.AddWithValue("@patient_name", newEntry.PatientName.Replace("'", "`"));
-                    sc.Parameters.AddWithValue("@patient_id", newEntry.PatientId.Replace("'", "`"));
-                    sc.Parameters.AddWithValue("@phone_number", newEntry.PhoneNo.Replace("'", "`"));
-                    sc.Parameters.AddWithValue("@address", newEntry.Address.Replace("'", "`"));
+                    sc.Parameters.AddWithValue("@patient_name", newEntry.PatientName);
+                    sc.Parameters.AddWithValue("@patient_id", newEntry.PatientId);
+                    sc.Parameters.AddWithValue("@phone_number", newEntry.PhoneNo);
+                    sc.Parameters.AddWithValue("@address", newEntry.Address);
                     sc.Parameters.AddWithValue("@birth_date", BuildDateToSQL(newEntry.PatientBirthDateDT));
                     sc.Parameters.AddWithValue("@sex", newEntry.PatientSex ?? string.Empty);
                     execute_non_query(sb.ToString(), ref sc);
@@ -90,9 +90,9 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("(accession_number,referring_physicians_names,requesting_physician,requesting_service) VALUES ");
                 sb.AppendLine("(@accession_number,@referring_physicians_names,@requesting_physician,@requesting_service) ");
                 sc.Parameters.AddWithValue("@accession_number", newEntry.AccessionNumber ?? string.Empty);
-                sc.Parameters.AddWithValue("@referring_physicians_names", newEntry.ReferringPhysician.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@requesting_physician", newEntry.RequestingPhysician.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@requesting_service", newEntry.RequestingService.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@referring_physicians_names", newEntry.ReferringPhysician);
+                sc.Parameters.AddWithValue("@requesting_physician", newEntry.RequestingPhysician);
+                sc.Parameters.AddWithValue("@requesting_service", newEntry.RequestingService);
 
                 execute_non_query(sb.ToString(), ref sc);
                 sb.Clear();
@@ -105,7 +105,7 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("(@study_instance_uid,@req_proc_desc," + 
                     servReqId + "," + (IsDuplicate ? newEntry.PatId : patID) + ") ");
                 sc.Parameters.AddWithValue("@study_instance_uid", newEntry.StudyInstanceUid ?? string.Empty);
-                sc.Parameters.AddWithValue("@req_proc_desc", newEntry.ReqProcDesc.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@req_proc_desc", newEntry.ReqProcDesc);
 
                 execute_non_query(sb.ToString(), ref sc);
                 sb.Clear();
@@ -121,8 +121,8 @@ namespace ModalityWorklistViewer
                 sc.Parameters.AddWithValue("@modality", newEntry.Modality ?? string.Empty);
                 sc.Parameters.AddWithValue("@scheduled_station_ae_title", newEntry.ScheduledStationAETitle ?? string.Empty);
                 sc.Parameters.AddWithValue("@start_date_time", BuildDateToSQL(newEntry.StartDateDT));
-                sc.Parameters.AddWithValue("@perf_phys_name", newEntry.PerformingPhysician.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@sched_proc_step_desc", newEntry.StepDescription.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@perf_phys_name", newEntry.PerformingPhysician);
+                sc.Parameters.AddWithValue("@sched_proc_step_desc", newEntry.StepDescription);
                 execute_non_query(sb.ToString(), ref sc);
                 sb.Clear();
                 sc.Parameters.Clear();
@@ -160,10 +160,10 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("birth_date=@birth_date, ");
                 sb.AppendLine("sex=@sex ");
                 sb.AppendLine("WHERE id=" + updateEntry.PatId + "; ");
-                sc.Parameters.AddWithValue("@patient_id", updateEntry.PatientId.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@patient_name", updateEntry.PatientName.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@phone_number", updateEntry.PhoneNo.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@address", updateEntry.Address.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@patient_id", updateEntry.PatientId);
+                sc.Parameters.AddWithValue("@patient_name", updateEntry.PatientName);
+                sc.Parameters.AddWithValue("@phone_number", updateEntry.PhoneNo);
+                sc.Parameters.AddWithValue("@address", updateEntry.Address);
                 sc.Parameters.AddWithValue("@birth_date", BuildDateToSQL(updateEntry.PatientBirthDateDT));
                 sc.Parameters.AddWithValue("@sex", updateEntry.PatientSex ?? string.Empty);
 
@@ -175,9 +175,9 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("requesting_service=@requesting_service ");
                 sb.AppendLine("WHERE id=" + updateEntry.ServReqId + "; ");
                 sc.Parameters.AddWithValue("@accession_number", updateEntry.AccessionNumber ?? string.Empty);
-                sc.Parameters.AddWithValue("@referring_physicians_names", updateEntry.ReferringPhysician.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@requesting_physician", updateEntry.RequestingPhysician.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@requesting_service", updateEntry.RequestingService.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@referring_physicians_names", updateEntry.ReferringPhysician);
+                sc.Parameters.AddWithValue("@requesting_physician", updateEntry.RequestingPhysician);
+                sc.Parameters.AddWithValue("@requesting_service", updateEntry.RequestingService);
 
 
                 //stage 3 -required procedure -
@@ -188,7 +188,7 @@ namespace ModalityWorklistViewer
                 sb.AppendLine("WHERE id=" + updateEntry.ReqProcId + "; ");
                 sc.Parameters.AddWithValue("@study_instance_uid", updateEntry.StudyInstanceUid ?? string.Empty);
                 sc.Parameters.AddWithValue("@req_proc_id", updateEntry.RequiredProcedureId ?? string.Empty);
-                sc.Parameters.AddWithValue("@req_proc_desc", updateEntry.ReqProcDesc.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@req_proc_desc", updateEntry.ReqProcDesc);
 
 
                 //stage 4 - step
@@ -203,8 +203,8 @@ namespace ModalityWorklistViewer
                 sc.Parameters.AddWithValue("@modality", updateEntry.Modality ?? string.Empty);
                 sc.Parameters.AddWithValue("@scheduled_station_ae_title", updateEntry.ScheduledStationAETitle ?? string.Empty);
                 sc.Parameters.AddWithValue("@start_date_time", BuildDateToSQL(updateEntry.StartDateDT));
-                sc.Parameters.AddWithValue("@perf_phys_name", updateEntry.PerformingPhysician.Replace("'", "`"));
-                sc.Parameters.AddWithValue("@sched_proc_step_desc", updateEntry.StepDescription.Replace("'", "`"));
+                sc.Parameters.AddWithValue("@perf_phys_name", updateEntry.PerformingPhysician);
+                sc.Parameters.AddWithValue("@sched_proc_step_desc", updateEntry.StepDescription);
                 sc.Parameters.AddWithValue("@sched_proc_step_id", updateEntry.StepId ?? string.Empty);
                 execute_non_query(sb.ToString(), ref sc);
                 sc.Transaction.Commit();

@@ -111,10 +111,10 @@ namespace ModalityWorklistViewer
                     sql.AppendLine("(patient_name,patient_id,phone_number,address,birth_date,sex) VALUES ");
                     sql.AppendLine("(@patient_name,@patient_id,@phone_number,@address,@birth_date,@sex); ");
                     execute_non_query(sql.ToString(), ref Res, ref ErrMess,
-                        Param("@patient_name", newEntry.PatientName.Replace("'", "`")),
-                        Param("@patient_id", newEntry.PatientId.Replace("'", "`")),
-                        Param("@phone_number", newEntry.PhoneNo.Replace("'", "`")),
-                        Param("@address", newEntry.Address.Replace("'", "`")),
+                        Param("@patient_name", newEntry.PatientName),
+                        Param("@patient_id", newEntry.PatientId),
+                        Param("@phone_number", newEntry.PhoneNo),
+                        Param("@address", newEntry.Address),
                         Param("@birth_date", BuildDateToSQL(newEntry.PatientBirthDateDT)),
                         Param("@sex", newEntry.PatientSex));
                     sql.Clear();
@@ -138,9 +138,9 @@ namespace ModalityWorklistViewer
                 sql.AppendLine("(@accession_number,@referring_physicians_names,@requesting_physician,@requesting_service) ");
                 execute_non_query(sql.ToString(), ref Res, ref ErrMess,
                     Param("@accession_number", newEntry.AccessionNumber),
-                    Param("@referring_physicians_names", newEntry.ReferringPhysician.Replace("'", "`")),
-                    Param("@requesting_physician", newEntry.RequestingPhysician.Replace("'", "`")),
-                    Param("@requesting_service", newEntry.RequestingService.Replace("'", "`")));
+                    Param("@referring_physicians_names", newEntry.ReferringPhysician),
+                    Param("@requesting_physician", newEntry.RequestingPhysician),
+                    Param("@requesting_service", newEntry.RequestingService));
                 sql.Clear();
 
                 // Read right after the batch that ends with the SERVICE_REQUEST insert.
@@ -151,7 +151,7 @@ namespace ModalityWorklistViewer
                 sql.AppendLine("(@study_instance_uid,@req_proc_desc,@service_request_id,@patient_internal_id) ");
                 execute_non_query(sql.ToString(), ref Res, ref ErrMess,
                     Param("@study_instance_uid", newEntry.StudyInstanceUid),
-                    Param("@req_proc_desc", newEntry.ReqProcDesc.Replace("'", "`")),
+                    Param("@req_proc_desc", newEntry.ReqProcDesc),
                     Param("@service_request_id", Convert.ToInt64(servReqID)),
                     Param("@patient_internal_id", IsDuplicate ? Convert.ToInt64(newEntry.PatId) : Convert.ToInt64(patId)));
                 sql.Clear();
@@ -172,8 +172,8 @@ namespace ModalityWorklistViewer
                     Param("@modality", newEntry.Modality),
                     Param("@scheduled_station_ae_title", newEntry.ScheduledStationAETitle),
                     Param("@start_date_time", BuildDateToSQL(newEntry.StartDateDT)),
-                    Param("@perf_phys_name", newEntry.PerformingPhysician.Replace("'", "`")),
-                    Param("@sched_proc_step_desc", newEntry.StepDescription.Replace("'", "`")));
+                    Param("@perf_phys_name", newEntry.PerformingPhysician),
+                    Param("@sched_proc_step_desc", newEntry.StepDescription));
                 sql.Clear();
                 
                 // Read after the batch whose last insert is SCHED_PROC_STEP, so this is the step's
@@ -246,27 +246,27 @@ namespace ModalityWorklistViewer
                 sql.AppendLine("WHERE id=@sched_step_row_id; ");
 
                 execute_non_query(sql.ToString(), ref Res, ref ErrMess,
-                    Param("@patient_id", updateEntry.PatientId.Replace("'", "`")),
-                    Param("@patient_name", updateEntry.PatientName.Replace("'", "`")),
-                    Param("@phone_number", updateEntry.PhoneNo.Replace("'", "`")),
-                    Param("@address", updateEntry.Address.Replace("'", "`")),
+                    Param("@patient_id", updateEntry.PatientId),
+                    Param("@patient_name", updateEntry.PatientName),
+                    Param("@phone_number", updateEntry.PhoneNo),
+                    Param("@address", updateEntry.Address),
                     Param("@birth_date", BuildDateToSQL(updateEntry.PatientBirthDateDT)),
                     Param("@sex", updateEntry.PatientSex),
                     Param("@pat_row_id", Convert.ToInt64(updateEntry.PatId)),
                     Param("@accession_number", updateEntry.AccessionNumber),
-                    Param("@referring_physicians_names", updateEntry.ReferringPhysician.Replace("'", "`")),
-                    Param("@requesting_physician", updateEntry.RequestingPhysician.Replace("'", "`")),
-                    Param("@requesting_service", updateEntry.RequestingService.Replace("'", "`")),
+                    Param("@referring_physicians_names", updateEntry.ReferringPhysician),
+                    Param("@requesting_physician", updateEntry.RequestingPhysician),
+                    Param("@requesting_service", updateEntry.RequestingService),
                     Param("@serv_req_row_id", Convert.ToInt64(updateEntry.ServReqId)),
                     Param("@study_instance_uid", updateEntry.StudyInstanceUid),
                     Param("@req_proc_id", updateEntry.RequiredProcedureId),
-                    Param("@req_proc_desc", updateEntry.ReqProcDesc.Replace("'", "`")),
+                    Param("@req_proc_desc", updateEntry.ReqProcDesc),
                     Param("@req_proc_row_id", Convert.ToInt64(updateEntry.ReqProcId)),
                     Param("@modality", updateEntry.Modality),
                     Param("@scheduled_station_ae_title", updateEntry.ScheduledStationAETitle),
                     Param("@start_date_time", BuildDateToSQL(updateEntry.StartDateDT)),
-                    Param("@perf_phys_name", updateEntry.PerformingPhysician.Replace("'", "`")),
-                    Param("@sched_proc_step_desc", updateEntry.StepDescription.Replace("'", "`")),
+                    Param("@perf_phys_name", updateEntry.PerformingPhysician),
+                    Param("@sched_proc_step_desc", updateEntry.StepDescription),
                     Param("@sched_proc_step_id", updateEntry.StepId),
                     Param("@sched_step_row_id", Convert.ToInt64(updateEntry.ShedStepId)));
             }

@@ -115,7 +115,7 @@ namespace ModalityWorklistViewer.Tests
         {
             Add("Doe^John", "P100", "ACC1", "CT", "CT01", "CT Head", Today);
             MWLEntry entry = List(p => { }).Single();
-            entry.SetValues("Doe^Jim", entry.PatientId, entry.PhoneNo, entry.Address, entry.AccessionNumber,
+            entry.SetValues("D'Arcy^Jim", entry.PatientId, entry.PhoneNo, entry.Address, entry.AccessionNumber,
                 entry.PatientBirthDateDT, entry.PatientSex, entry.RequestingService, entry.ReferringPhysician,
                 entry.RequestingPhysician, entry.StudyInstanceUid, "CT Chest", entry.Modality, entry.ScheduledStationAETitle,
                 TenDaysAgo, entry.PerformingPhysician, entry.StepDescription);
@@ -124,7 +124,7 @@ namespace ModalityWorklistViewer.Tests
             Assert.True(Dal.UpdateNewMWLRows(entry, ref error), error);
 
             MWLEntry read = List(p => { }).Single();
-            Assert.Equal("Doe^Jim", read.PatientName);
+            Assert.Equal("D'Arcy^Jim", read.PatientName);
             Assert.Equal("CT Chest", read.ReqProcDesc);
             Assert.Equal(TenDaysAgo, read.StartDateDT);
             Assert.Equal(new DateTime(1970, 5, 1), read.PatientBirthDateDT);
@@ -188,6 +188,13 @@ namespace ModalityWorklistViewer.Tests
             Assert.Equal(new[] { "Roe^Jane" }, Names(p => p.RequestedProcedureDescription = "MR"));
             Assert.Empty(Names(p => p.PatientName = "oe"));
             Assert.Empty(Names(p => { p.PatientName = "Ro"; p.InternalId = "P1"; }));
+        }
+
+        [Fact]
+        public void ANameWithAnApostropheIsStoredAndFoundAsTyped()
+        {
+            Add("O'Brien^Pat", "P300", "ACC3", "CT", "CT01", "CT Head", Today);
+            Assert.Equal(new[] { "O'Brien^Pat" }, Names(p => p.PatientName = "O'Brien"));
         }
 
         [Fact]
