@@ -74,9 +74,11 @@ namespace ModalityWorklistViewer
         {
             try
             {
-                SQLiteCommand cmd = new SQLiteCommand(sql, db);
-                cmd.Parameters.AddRange(parameters);
-                cmd.ExecuteNonQuery();
+                using (SQLiteCommand cmd = new SQLiteCommand(sql, db))
+                {
+                    cmd.Parameters.AddRange(parameters);
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception e)
             {
