@@ -51,9 +51,11 @@ namespace HL7MAPPING
 
         public static void CommitTransaction()
         {
-            // This function Commit a SQL transaction.
+            // This function Commit a SQL transaction and closes its connection.
+            SqlConnection conn = null;
             try
             {
+                conn = trans.Connection;
                 trans.Commit();
             }
             catch (Exception eComm)
@@ -72,19 +74,31 @@ namespace HL7MAPPING
                 throw new System.ApplicationException(
 					"Commit Exception Type: " + eComm.GetType() + System.Environment.NewLine + " Message: " + eComm.Message);
             }
+            finally
+            {
+                if (conn != null)
+                    conn.Close();
+            }
         }
 
         public static void RollbackTransaction()
         {
-            // This function Rollback a SQL transaction.
+            // This function Rollback a SQL transaction and closes its connection.
+            SqlConnection conn = null;
             try
             {
+                conn = trans.Connection;
                 trans.Rollback();
             }
             catch (Exception ex)
             {
                 throw new System.ApplicationException(
                     "Rollback Exception Type: " + ex.GetType() + System.Environment.NewLine + " Message: " + ex.Message);
+            }
+            finally
+            {
+                if (conn != null)
+                    conn.Close();
             }
         }
 
@@ -94,27 +108,30 @@ namespace HL7MAPPING
         public static DataTable GetTable(string TblName, string SQLText)
         {
             // This function return a table with SQL Query and connectionString property.
-            SqlConnection conn;
-            conn = OpenSQLConnection();
-            DataTable dt = new DataTable(TblName);
-            SqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = SQLText;
-            dt.Load(cmd.ExecuteReader());
+            using (SqlConnection conn = OpenSQLConnection())
+            {
+                DataTable dt = new DataTable(TblName);
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = SQLText;
+                dt.Load(cmd.ExecuteReader());
 
-            return dt;
+                return dt;
+            }
         }
         public static DataTable GetTable(string TblName, string SQLText, string ConnStr)
         {
             // This function return a table with SQL Query and connstr.
-            SqlConnection conn = new SqlConnection();
-            conn.ConnectionString = ConnStr;
-            conn.Open();
-            DataTable dt = new DataTable(TblName);
-            SqlCommand cmd = conn.CreateCommand();
-            cmd.CommandText = SQLText;
-            dt.Load(cmd.ExecuteReader());
+            using (SqlConnection conn = new SqlConnection())
+            {
+                conn.ConnectionString = ConnStr;
+                conn.Open();
+                DataTable dt = new DataTable(TblName);
+                SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandText = SQLText;
+                dt.Load(cmd.ExecuteReader());
 
-            return dt;
+                return dt;
+            }
         }
 
         public static DataRow GetOneDataRow(string TblName, string WhereField, string WhereValue)
@@ -217,10 +234,12 @@ namespace HL7MAPPING
             {
 
 
-                SqlConnection conn = OpenSQLConnection();
-                SqlCommand cmd = conn.CreateCommand();
-                cmd.CommandText = SQLText;
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = OpenSQLConnection())
+                {
+                    SqlCommand cmd = conn.CreateCommand();
+                    cmd.CommandText = SQLText;
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception ex)
             {
@@ -236,12 +255,14 @@ namespace HL7MAPPING
             {
 
 
-                SqlConnection conn = new SqlConnection();
-                conn.ConnectionString = ConnStr;
-                conn.Open();
-                SqlCommand cmd = conn.CreateCommand();
-                cmd.CommandText = SQLText;
-                cmd.ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection())
+                {
+                    conn.ConnectionString = ConnStr;
+                    conn.Open();
+                    SqlCommand cmd = conn.CreateCommand();
+                    cmd.CommandText = SQLText;
+                    cmd.ExecuteNonQuery();
+                }
             }
             catch (Exception ex)
             {

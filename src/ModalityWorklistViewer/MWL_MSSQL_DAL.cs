@@ -63,7 +63,7 @@ namespace ModalityWorklistViewer
 
             try
             {
-                HL7MAPPING.SQLDataLayer.OpenSQLConnection(_ConnStr);
+                HL7MAPPING.SQLDataLayer.OpenSQLConnection(_ConnStr).Close();
                 HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
 
                 
@@ -178,7 +178,7 @@ namespace ModalityWorklistViewer
 
             try
             {
-                HL7MAPPING.SQLDataLayer.OpenSQLConnection(_ConnStr);
+                HL7MAPPING.SQLDataLayer.OpenSQLConnection(_ConnStr).Close();
                 HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
 
                 SqlCommand cmd = HL7MAPPING.SQLDataLayer.StartTransaction();
@@ -281,7 +281,7 @@ namespace ModalityWorklistViewer
 
             try
             {
-                HL7MAPPING.SQLDataLayer.OpenSQLConnection(_ConnStr);
+                HL7MAPPING.SQLDataLayer.OpenSQLConnection(_ConnStr).Close();
                 HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
 
                 SqlCommand cmd = HL7MAPPING.SQLDataLayer.StartTransaction();
