@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text; //stringBuilder
-using System.Collections.Generic;
 using HL7MAPPING;
 using System.Data;
 using System.Data.SqlClient;
@@ -402,122 +401,122 @@ namespace ModalityWorklistViewer
             return res;
         }
 
-/// <summary>
-/// Builds the worklist query from the search fields joined with AND; every text filter except
-/// modality and status is a prefix match.
-/// </summary>
-public override MWLList GetMWLList(MWLSearchParemeters searchParams)
-{
-    HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
-    StringBuilder sb = new StringBuilder();
-    sb.AppendLine("SET DATEFORMAT dmy ");
-    sb.AppendLine("SELECT patId, patient_id, patient_name, birth_date, sex, ");
-    sb.AppendLine("phone_number, address, ");
-    sb.AppendLine("reqProcId, study_instance_uid, req_proc_desc, RPID, ");
-    sb.AppendLine("servReqId, accession_number, referring_physicians_names, requesting_physician, ");
-    sb.AppendLine("requesting_service, shedStepId, modality, scheduled_station_ae_title, ");
-    sb.AppendLine("start_date_time, perf_phys_name, sched_proc_step_desc, sched_proc_step_id, ");
-    sb.AppendLine("pps_start_datetime, pps_end_datetime, performed_station_ae_title, pps_status, ");
-    sb.AppendLine("pps_desc");
-    sb.AppendLine("FROM WORKLIST_VIEW");
+        /// <summary>
+        /// Builds the worklist query from the search fields joined with AND; every text filter except
+        /// modality and status is a prefix match.
+        /// </summary>
+        public override MWLList GetMWLList(MWLSearchParemeters searchParams)
+        {
+            HL7MAPPING.SQLDataLayer.ConnectionString = _ConnStr;
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("SET DATEFORMAT dmy ");
+            sb.AppendLine("SELECT patId, patient_id, patient_name, birth_date, sex, ");
+            sb.AppendLine("phone_number, address, ");
+            sb.AppendLine("reqProcId, study_instance_uid, req_proc_desc, RPID, ");
+            sb.AppendLine("servReqId, accession_number, referring_physicians_names, requesting_physician, ");
+            sb.AppendLine("requesting_service, shedStepId, modality, scheduled_station_ae_title, ");
+            sb.AppendLine("start_date_time, perf_phys_name, sched_proc_step_desc, sched_proc_step_id, ");
+            sb.AppendLine("pps_start_datetime, pps_end_datetime, performed_station_ae_title, pps_status, ");
+            sb.AppendLine("pps_desc");
+            sb.AppendLine("FROM WORKLIST_VIEW");
 
-    string ConditionLines = string.Empty;
-    // Compared with string.Empty, so a null search field still adds a filter.
-    if (searchParams.AccessionNumber != string.Empty)
-    {
-        ConditionLines = "(accession_number LIKE '" + EscapeSql(searchParams.AccessionNumber) + "%')";
-    }
-    if (searchParams.PatientName != string.Empty)
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
-        ConditionLines += "(patient_name LIKE '" + EscapeSql(searchParams.PatientName) + "%')";
-    }
-    if (searchParams.InternalId != string.Empty)
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
-        ConditionLines += "(patient_id LIKE '" + EscapeSql(searchParams.InternalId) + "%')";
-    }
-    if (searchParams.ScheduledStationAETitle != string.Empty)
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
-        ConditionLines += "(scheduled_station_ae_title LIKE '" + EscapeSql(searchParams.ScheduledStationAETitle) + "%')";
-    }
-    if (searchParams.RequestedProcedureDescription != string.Empty)
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
-        ConditionLines += "(req_proc_desc LIKE '" + EscapeSql(searchParams.RequestedProcedureDescription) + "%')";
-    }
-    if (searchParams.Modality != string.Empty)
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
-        ConditionLines += "(modality = '" + EscapeSql(searchParams.Modality) + "')";
-    }
+            string ConditionLines = string.Empty;
+            // Compared with string.Empty, so a null search field still adds a filter.
+            if (searchParams.AccessionNumber != string.Empty)
+            {
+                ConditionLines = "(accession_number LIKE '" + EscapeSql(searchParams.AccessionNumber) + "%')";
+            }
+            if (searchParams.PatientName != string.Empty)
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                ConditionLines += "(patient_name LIKE '" + EscapeSql(searchParams.PatientName) + "%')";
+            }
+            if (searchParams.InternalId != string.Empty)
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                ConditionLines += "(patient_id LIKE '" + EscapeSql(searchParams.InternalId) + "%')";
+            }
+            if (searchParams.ScheduledStationAETitle != string.Empty)
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                ConditionLines += "(scheduled_station_ae_title LIKE '" + EscapeSql(searchParams.ScheduledStationAETitle) + "%')";
+            }
+            if (searchParams.RequestedProcedureDescription != string.Empty)
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                ConditionLines += "(req_proc_desc LIKE '" + EscapeSql(searchParams.RequestedProcedureDescription) + "%')";
+            }
+            if (searchParams.Modality != string.Empty)
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                ConditionLines += "(modality = '" + EscapeSql(searchParams.Modality) + "')";
+            }
 
-    // Handle status filtering
-    if (searchParams.status != string.Empty && searchParams.status != "Everything")
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
+            // Handle status filtering
+            if (searchParams.status != string.Empty && searchParams.status != "Everything")
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
         
-        if (searchParams.status == "Awaiting")
-        {
-            ConditionLines += "(pps_status IS NULL)";
-        }
-        else
-        {
-            ConditionLines += "(pps_status = '" + EscapeSql(searchParams.status) + "')";
-        }
-    }
+                if (searchParams.status == "Awaiting")
+                {
+                    ConditionLines += "(pps_status IS NULL)";
+                }
+                else
+                {
+                    ConditionLines += "(pps_status = '" + EscapeSql(searchParams.status) + "')";
+                }
+            }
 
-    // Date filtering with custom dates
-    if (searchParams.IsFromDate || searchParams.IsToDate)
-    {
-        if (searchParams.IsFromDate)
-        {
-            if (ConditionLines != string.Empty) ConditionLines += " AND ";
-            // Day-first text matches the dmy setting set at the top of the batch.
-            ConditionLines += "(start_date_time >= '" + searchParams.FromDate.ToString("dd/MM/yyyy 00:00:00") + "')";
-        }
-        if (searchParams.IsToDate)
-        {
-            if (ConditionLines != string.Empty) ConditionLines += " AND ";
-            // The end bound stops at 23:59:00, so steps in the last minute of the day are left
-            // out.
-            ConditionLines += "(start_date_time <= '" + searchParams.ToDate.ToString("dd/MM/yyyy 23:59:00") + "')";
-        }
-    }
-    // Fallback to period logic
-    else if (searchParams.Period != SearchPeriod.None)
-    {
-        if (ConditionLines != string.Empty) ConditionLines += " AND ";
-        int days = 0;
-        switch (searchParams.Period)
-        {
-            case SearchPeriod.ThisWeek:
-                // The periods count back from today: this week is today and the 6 days before,
-                // this month spans the current month's length less one day (e.g. 30 in a 31-day
-                // month), this year 365 days back.
-                days = 6;
-                break;
-            case SearchPeriod.ThisMonth:
-                days = DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month) - 1;
-                break;
-            case SearchPeriod.ThisYear:
-                days = 365;
-                break;
-        }
+            // Date filtering with custom dates
+            if (searchParams.IsFromDate || searchParams.IsToDate)
+            {
+                if (searchParams.IsFromDate)
+                {
+                    if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                    // Day-first text matches the dmy setting set at the top of the batch.
+                    ConditionLines += "(start_date_time >= '" + searchParams.FromDate.ToString("dd/MM/yyyy 00:00:00") + "')";
+                }
+                if (searchParams.IsToDate)
+                {
+                    if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                    // The end bound stops at 23:59:00, so steps in the last minute of the day are left
+                    // out.
+                    ConditionLines += "(start_date_time <= '" + searchParams.ToDate.ToString("dd/MM/yyyy 23:59:00") + "')";
+                }
+            }
+            // Fallback to period logic
+            else if (searchParams.Period != SearchPeriod.None)
+            {
+                if (ConditionLines != string.Empty) ConditionLines += " AND ";
+                int days = 0;
+                switch (searchParams.Period)
+                {
+                    case SearchPeriod.ThisWeek:
+                        // The periods count back from today: this week is today and the 6 days before,
+                        // this month spans the current month's length less one day (e.g. 30 in a 31-day
+                        // month), this year 365 days back.
+                        days = 6;
+                        break;
+                    case SearchPeriod.ThisMonth:
+                        days = DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month) - 1;
+                        break;
+                    case SearchPeriod.ThisYear:
+                        days = 365;
+                        break;
+                }
 
-        DateTime dtTo = DateTime.Now;
-        DateTime dtFrom = dtTo.AddDays(days * -1);
+                DateTime dtTo = DateTime.Now;
+                DateTime dtFrom = dtTo.AddDays(days * -1);
         
-        // Both period bounds are added here, the AND already having been placed before them.
-        ConditionLines = ConditionLines + "(start_date_time <= '" + dtTo.ToString("dd/MM/yyyy 23:59:00") + "')";
-        ConditionLines = ConditionLines + "AND (start_date_time >= '" + dtFrom.ToString("dd/MM/yyyy 00:00:00") + "')";
-    }
+                // Both period bounds are added here, the AND already having been placed before them.
+                ConditionLines = ConditionLines + "(start_date_time <= '" + dtTo.ToString("dd/MM/yyyy 23:59:00") + "')";
+                ConditionLines = ConditionLines + "AND (start_date_time >= '" + dtFrom.ToString("dd/MM/yyyy 00:00:00") + "')";
+            }
 
-    if (ConditionLines != string.Empty) sb.AppendLine("WHERE " + ConditionLines + " ");
-    sb.AppendLine("ORDER BY patient_name");
-    return new MWLList(HL7MAPPING.SQLDataLayer.GetTable("MWL", sb.ToString()));
-}
+            if (ConditionLines != string.Empty) sb.AppendLine("WHERE " + ConditionLines + " ");
+            sb.AppendLine("ORDER BY patient_name");
+            return new MWLList(HL7MAPPING.SQLDataLayer.GetTable("MWL", sb.ToString()));
+        }
 
         #endregion
 
