@@ -263,8 +263,7 @@ namespace ModalityWorklistViewer
         #endregion
         protected override string BuildDateToSQL(DateTime dt)
         {
-            string res = dt.ToString("yyyy-MM-dd");
-            return res;
+            return dt.ToString("yyyy-MM-dd");
         }
 
         #region read methods

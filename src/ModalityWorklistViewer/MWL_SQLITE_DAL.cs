@@ -26,8 +26,7 @@ namespace ModalityWorklistViewer
         public MWL_SQLITE_DAL(string connectionString)
         {
             this._ConnStr = connectionString;
-            char[] a = new char[] { '=', ';' };
-            string[] sp = connectionString.Split(a);
+            string[] sp = connectionString.Split('=', ';');
             string path = sp[1];
             try
             {
@@ -335,8 +334,7 @@ namespace ModalityWorklistViewer
         /// </summary>
         protected override string BuildDateToSQL(DateTime dt)
         {
-            string res = dt.ToString("yyyy-MM-dd");
-            return res;
+            return dt.ToString("yyyy-MM-dd");
         }
 
         /// <summary>
