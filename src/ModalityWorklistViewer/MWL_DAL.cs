@@ -20,7 +20,7 @@ namespace ModalityWorklistViewer
 
         public abstract bool UpdateNewMWLRows(MWLEntry updateEntry, ref string ErrMess);
 
-        public abstract bool DeleteMWLEntry(MWLEntry updateEntry, ref string ErrMess);
+        public abstract bool DeleteMWLEntry(MWLEntry deleteEntry, ref string ErrMess);
 
         protected abstract string BuildDateToSQL(DateTime dt);
 

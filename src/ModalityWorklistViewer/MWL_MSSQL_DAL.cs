@@ -272,7 +272,7 @@ namespace ModalityWorklistViewer
         /// Deletes the step, procedure and request of one entry, and the patient too when this was
         /// the patient's last procedure.
         /// </summary>
-        public override bool DeleteMWLEntry(MWLEntry updateEntry, ref string ErrMess)
+        public override bool DeleteMWLEntry(MWLEntry deleteEntry, ref string ErrMess)
         {
             bool res = true;
             ErrMess = string.Empty;
@@ -292,25 +292,25 @@ namespace ModalityWorklistViewer
                 // request.
                 sb.AppendLine("DELETE FROM  [SCHED_PROC_STEP] ");
                 sb.AppendLine("WHERE id=@shedStepId ");
-                cmd.Parameters.AddWithValue("@shedStepId", updateEntry.ShedStepId);
+                cmd.Parameters.AddWithValue("@shedStepId", deleteEntry.ShedStepId);
 
 
                 sb.AppendLine("DELETE FROM [REQUESTED_PROCEDURE] ");
                 sb.AppendLine("WHERE id=@reqProcId ");
-                cmd.Parameters.AddWithValue("@reqProcId", updateEntry.ReqProcId);
+                cmd.Parameters.AddWithValue("@reqProcId", deleteEntry.ReqProcId);
 
                 sb.AppendLine("DELETE FROM [SERVICE_REQUEST] ");
                 sb.AppendLine("WHERE id=@servReqId ");
-                cmd.Parameters.AddWithValue("@servReqId", updateEntry.ServReqId);
+                cmd.Parameters.AddWithValue("@servReqId", deleteEntry.ServReqId);
 
                 // This count is read before the batch runs, so it still includes the procedure
                 // being deleted; a count of 1 means the patient has no other procedure.
-                DataRowCollection drc = HL7MAPPING.SQLDataLayer.GetDataRowsSet("REQUESTED_PROCEDURE","patient_internal_id",updateEntry.PatId);
+                DataRowCollection drc = HL7MAPPING.SQLDataLayer.GetDataRowsSet("REQUESTED_PROCEDURE","patient_internal_id",deleteEntry.PatId);
                 if (drc.Count == 1)
                 {
                     sb.AppendLine("DELETE FROM [N_PATIENT] ");
                     sb.AppendLine("WHERE id=@patId ");
-                    cmd.Parameters.AddWithValue("@patId", updateEntry.PatId);
+                    cmd.Parameters.AddWithValue("@patId", deleteEntry.PatId);
                 }
                 
                 cmd.CommandText = sb.ToString();

@@ -217,7 +217,7 @@ namespace ModalityWorklistViewer
             }
             return res;
         }
-        public override bool DeleteMWLEntry(MWLEntry updateEntry, ref string ErrMess)
+        public override bool DeleteMWLEntry(MWLEntry deleteEntry, ref string ErrMess)
         {
             bool res = true;
             ErrMess = string.Empty; //if it fails I may later return some error message to user
@@ -230,24 +230,24 @@ namespace ModalityWorklistViewer
 
                 //stage 4 - step
                 sb.AppendLine("DELETE FROM SCHED_PROC_STEP ");
-                sb.AppendLine("WHERE id=" + updateEntry.ShedStepId + "; ");
+                sb.AppendLine("WHERE id=" + deleteEntry.ShedStepId + "; ");
 
 
                 //stage 3 -required procedure -
                 sb.AppendLine("DELETE FROM REQUESTED_PROCEDURE ");
-                sb.AppendLine("WHERE id=" + updateEntry.ReqProcId + "; ");
+                sb.AppendLine("WHERE id=" + deleteEntry.ReqProcId + "; ");
 
                 //stage 2 - service request
                 sb.AppendLine("DELETE FROM SERVICE_REQUEST ");
-                sb.AppendLine("WHERE id=" + updateEntry.ServReqId + "; ");
+                sb.AppendLine("WHERE id=" + deleteEntry.ServReqId + "; ");
 
 
                 //stage 1 - patient
-                DataTable dtNotDeleteRelated = GetTable("REQUESTED_PROCEDURE", "select * from REQUESTED_PROCEDURE where patient_internal_id=" + updateEntry.PatId);
+                DataTable dtNotDeleteRelated = GetTable("REQUESTED_PROCEDURE", "select * from REQUESTED_PROCEDURE where patient_internal_id=" + deleteEntry.PatId);
                 if (dtNotDeleteRelated.Rows.Count == 1)
                 {
                     sb.AppendLine("DELETE FROM N_PATIENT ");
-                    sb.AppendLine("WHERE id=" + updateEntry.PatId + " ");
+                    sb.AppendLine("WHERE id=" + deleteEntry.PatId + " ");
                 }
                 execute_non_query(sb.ToString(), ref sc);
             }

@@ -283,7 +283,7 @@ namespace ModalityWorklistViewer
         /// Rows are removed from the step up to the service request, so no step is left pointing at
         /// a deleted procedure.
         /// </summary>
-        public override bool DeleteMWLEntry(MWLEntry updateEntry, ref string ErrMess)
+        public override bool DeleteMWLEntry(MWLEntry deleteEntry, ref string ErrMess)
         {
             bool Res = true;
             ErrMess = string.Empty;
@@ -293,31 +293,31 @@ namespace ModalityWorklistViewer
 
                 sql.AppendLine("DELETE FROM SCHED_PROC_STEP ");
                 sql.AppendLine("WHERE id=@id ");
-                execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(updateEntry.ShedStepId)));
+                execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(deleteEntry.ShedStepId)));
                 sql.Clear();
 
 
                 sql.AppendLine("DELETE FROM REQUESTED_PROCEDURE ");
                 sql.AppendLine("WHERE id=@id ");
-                execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(updateEntry.ReqProcId)));
+                execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(deleteEntry.ReqProcId)));
                 sql.Clear();
 
                 sql.AppendLine("DELETE FROM SERVICE_REQUEST ");
                 sql.AppendLine("WHERE id=@id ");
-                execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(updateEntry.ServReqId)));
+                execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(deleteEntry.ServReqId)));
                 sql.Clear();
 
                 // The patient is removed only when no requested procedure still references it. A
                 // patient shared by several entries (inserted with IsDuplicate) therefore survives
                 // until the last of those entries is deleted.
                 DataTable dt = this.GetTable("REQUESTED_PROCEDURE", "select * from REQUESTED_PROCEDURE where patient_internal_id=@id",
-                    Param("@id", Convert.ToInt64(updateEntry.PatId)));
+                    Param("@id", Convert.ToInt64(deleteEntry.PatId)));
 
                 if (dt.Rows.Count == 0)
                 {
                     sql.AppendLine("DELETE FROM N_PATIENT ");
                     sql.AppendLine("WHERE id=@id ");
-                    execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(updateEntry.PatId)));
+                    execute_non_query(sql.ToString(), ref Res, ref ErrMess, Param("@id", Convert.ToInt64(deleteEntry.PatId)));
                 }
             }
             catch (Exception e)
